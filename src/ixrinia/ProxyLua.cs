@@ -1,5 +1,4 @@
 using System;
-using tolua;
 using UnityEngine;
 
 namespace com.ixrinia

@@ -1,12 +1,14 @@
 using System;
 using UnityEngine;
 using System.Collections.Generic;
+using System.IO;
+using MSpeech;
 
 namespace com.ixrinia.moments
 {
     /// <summary>
-    /// The recording and playback methods below have no bodies; only the callback relays further
-    /// down send anything to script code.
+    /// Records, recognises and plays voice through the speech SDK; its events reach script code through the
+    /// relays further down.
     /// </summary>
     class MomentsSpeech
     {
@@ -43,78 +45,143 @@ namespace com.ixrinia.moments
 
         public void PlayAudio(byte[] data)
         {
+            SpeechEngine.Instance.Play(data);
         }
 
         public void InitSpeechEngine(string appId, string appKey)
         {
+            SpeechEngine engine = SpeechEngine.Instance;
+            engine.Init(appId, appKey);
+            engine.OnTaskStart = DoTaskStart;
+            engine.OnPermission = HasPermission;
+            engine.OnRecordEnd = DoRecordEnd;
+            engine.OnValidVoice = ReceiveValidVoice;
+            engine.OnSpeechText = ReceiveSpeechText;
+            engine.OnErrorCode = ReceiveErrorCode;
+            engine.OnTaskOver = DoTaskOver;
+            engine.OnTaskCancel = DoTaskCancel;
+            engine.OnPlayOver = PlayRecordOver;
+            engine.OnAudioDecodeError = AudioDecodeError;
         }
 
         public void StartSpeaking()
         {
+            m_Text = "";
+            m_IsError = false;
+            m_curFileName = DateTime.Now.ToString("yyyyMMddHHmmssfff");
+            m_curFilePath = m_saveFilePath + m_curFileName + m_saveFileExt;
+            SpeechEngine.Instance.StartRecord();
         }
 
 
         public void StopSpeaking()
         {
+            SpeechEngine.Instance.StopRecord();
         }
 
         public void Cancel()
         {
+            SpeechEngine.Instance.CancelRecord();
         }
 
         
+        /// <summary>
+        /// Plays the kept record at that index; -1 is the latest.
+        /// </summary>
         public void Play(int audioIndex = -1)
         {
+            int index = audioIndex == -1 ? m_AudioBuffers.Count - 1 : audioIndex;
+            if (index >= 0 && index < m_AudioBuffers.Count)
+            {
+                PlayAudio(m_AudioBuffers[index].m_Bytes);
+            }
         }
 
 
         public void Play(string audioId)
         {
+            int index = m_AudioBuffers.FindIndex(unit => unit.m_SpeechID == audioId);
+            if (index >= 0)
+            {
+                PlayAudio(m_AudioBuffers[index].m_Bytes);
+            }
         }
 
 
         public void StopPlay()
         {
+            SpeechEngine.Instance.StopPlay();
         }
 
+        /// <summary>
+        /// Keeps at most m_MaxSpeechBufferCount records; the oldest is dropped first.
+        /// </summary>
         public void AddBuffer(string audioId, byte[] audioBuff)
         {
+            m_AudioBuffers.Add(new SpeechUnit(audioId, audioBuff));
+            while (m_AudioBuffers.Count > m_MaxSpeechBufferCount)
+            {
+                m_AudioBuffers.RemoveAt(0);
+            }
         }
 
         public void RemoveAllBuffer()
         {
+            m_AudioBuffers.Clear();
         }
 
         public void SetSaveFilePath(string filePath)
         {
+            m_saveFilePath = filePath;
         }
 
         public bool SaveRecord(string fileName, byte[] audioBuff)
         {
-            return true;
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(fileName));
+                File.WriteAllBytes(fileName, audioBuff);
+                return true;
+            }
+            catch (Exception e)
+            {
+                Debug.LogError("SaveRecord:" + e);
+                return false;
+            }
         }
 
         public void RemoveAllRecord()
         {
+            if (Directory.Exists(m_saveFilePath))
+            {
+                foreach (string file in Directory.GetFiles(m_saveFilePath, "*" + m_saveFileExt))
+                {
+                    File.Delete(file);
+                }
+            }
+            RemoveAllBuffer();
         }
 
         public void SetMaxRecordInterval(float maxRecordInterval)
         {
+            SpeechEngine.Instance.MaxRecordInterval = maxRecordInterval;
         }
 
 
         public void SetRecognizeEnable(bool enableRecognize)
         {
-
+            SpeechEngine.Instance.RecognizeEnable = enableRecognize;
         }
 
         public void SetDebug(bool debug)
         {
+            SpeechEngine.Instance.DebugLog = debug;
         }
 
 
         public void SetVolumeGain(float gain)
         {
+            SpeechEngine.Instance.VolumeGain = gain;
         }
 
         public void SetSpeechRelatedCallBackFuncID(int funcID)
@@ -165,8 +232,25 @@ namespace com.ixrinia.moments
                 ProxyLua.EndPCall();
             }
         }
+        /// <summary>
+        /// Unless recording or recognition failed, saves the record to m_curFilePath, keeps it and sends that path.
+        /// </summary>
         private void DoTaskOver()
         {
+            m_endTime = DateTime.Now;
+            if (m_IsError)
+            {
+                return;
+            }
+            byte[] record = SpeechEngine.Instance.RecordData;
+            SaveRecord(m_curFilePath, record);
+            AddBuffer(m_curFileName, record);
+            if (ProxyLua.BeginPush(m_SpeechRelatedCallBackFuncID))
+            {
+                ProxyLua.Push("DoTaskOver");
+                ProxyLua.Push(m_curFilePath);
+                ProxyLua.EndPCall();
+            }
         }
 
         private void DoTaskCancel()

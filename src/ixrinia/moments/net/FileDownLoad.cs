@@ -98,7 +98,7 @@ namespace com.ixrinia.moments.net
 			}
 			UpdateProgress (1);
 			OnFinsh (savepathfile, ErrorCode.fileDonwFinsh);
-			FileManager.instance.AddFile (savepathfile);
+			ixrinia.FileManager.instance.AddFile (savepathfile);
 		}
 
 		void OnFinsh (string content, int retCode)
