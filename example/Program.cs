@@ -23,9 +23,13 @@ public class GameMoments : Moments
     }
 }
 
-/// <summary>Prints each call: the callback id and the values; a first value of -1 releases the id that follows it.</summary>
+/// <summary>
+/// Prints each call, and keeps it in Calls: the callback id and the values; a first value of -1 releases the id
+/// that follows it.
+/// </summary>
 public class PrintingLua : VirtualLuaFunction
 {
+    public readonly List<object[]> Calls = new List<object[]>();
     List<object> values = new List<object>();
 
     public bool BeginCall()
@@ -41,6 +45,7 @@ public class PrintingLua : VirtualLuaFunction
 
     public void EndPCall()
     {
+        Calls.Add(values.ToArray());
         if (values.Count == 2 && Equals(values[0], -1))
         {
             Console.WriteLine("lua release " + values[1]);

@@ -8,7 +8,7 @@ using Xunit;
 /// <summary>The network, file, log and event jobs, each through Moments as the example makes it.</summary>
 public class JobTests
 {
-    readonly Lua lua = new Lua();
+    readonly PrintingLua lua = new PrintingLua();
     readonly GameMoments moments;
 
     public JobTests()

@@ -8,7 +8,7 @@ using Xunit;
 /// <summary>The UGC, photo and speech jobs, each through Moments as the example makes it.</summary>
 public class MediaTests
 {
-    readonly Lua lua = new Lua();
+    readonly PrintingLua lua = new PrintingLua();
     readonly GameMoments moments;
 
     public MediaTests()

@@ -87,7 +87,7 @@ public class RuleTests
     [Fact]
     public void ProxyLuaSkipsTheUnsetIdAndReleasesARegisteredOne()
     {
-        Lua lua = new Lua();
+        PrintingLua lua = new PrintingLua();
         new GameMoments(lua);
         Assert.False(ProxyLua.BeginPush(-1));
         int id = 7;

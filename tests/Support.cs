@@ -11,28 +11,12 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-/// <summary>The Lua side: keeps each call, its callback id first.</summary>
-public class Lua : VirtualLuaFunction
+public static class LuaCalls
 {
-    public readonly List<object[]> Calls = new List<object[]>();
-    List<object> values;
-
-    public bool BeginCall()
-    {
-        values = new List<object>();
-        return true;
-    }
-
-    public void Push(double t) { values.Add(t); }
-    public void Push(int t) { values.Add(t); }
-    public void Push(object t) { values.Add(t); }
-    public void Push(string t) { values.Add(t); }
-    public void EndPCall() { Calls.Add(values.ToArray()); }
-
     /// <summary>The values of each call to that id.</summary>
-    public List<object[]> To(int id)
+    public static List<object[]> To(this PrintingLua lua, int id)
     {
-        return Calls.Where(c => Equals(c[0], id)).Select(c => c.Skip(1).ToArray()).ToList();
+        return lua.Calls.Where(c => Equals(c[0], id)).Select(c => c.Skip(1).ToArray()).ToList();
     }
 }
 
