@@ -73,8 +73,12 @@ public class JobTests
         Assert.Equal("a", ((WWW)lua.To(21)[0][0]).text);
         Assert.Equal("abc", ((WWW)lua.To(23)[0][0]).text);
         Assert.Equal("abcd", ((WWW)lua.To(24)[0][0]).text);
+        moments.QueneWWWLoad(Temp.File(folder, "d.txt", 8 << 20), 25);
+        PlayerLoop.RunFrame();
+        moments.QueneWWWLoadCancel(25);
         Program.RunFrames(0.2);
         Assert.Empty(lua.To(22));
+        Assert.Empty(lua.To(25));
     }
 
     [Fact]
@@ -94,6 +98,15 @@ public class JobTests
 
         moments.DeleteFile(folder + "4");
         Assert.False(File.Exists(folder + "4"));
+
+        DateTime now = DateTime.Now;
+        for (int i = 0; i < 20; i++)
+        {
+            File.SetCreationTime(Temp.File(folder, "same" + i, 10), now);
+        }
+        moments.DeleteDirectory(folder, 0, 3600, 100, 50, 45, 46);
+        Frames.Until(() => lua.To(46).Count == 1);
+        Assert.Equal(5, Directory.GetFiles(folder).Length);
     }
 
     [Fact]
@@ -101,11 +114,18 @@ public class JobTests
     {
         string folder = Temp.Folder("cleanup");
         Directory.CreateDirectory(folder + "sub/deeper");
-        Temp.File(folder, "sub/deeper/old", 10);
-        Temp.File(folder, "old", 10);
-        moments.DeleteDirectory(folder, 10, 0, 0, 0, 43, 44);
+        Directory.CreateDirectory(folder + "kept/deeper");
+        File.SetCreationTime(Temp.File(folder, "sub/deeper/old", 10), new DateTime(2020, 1, 1));
+        File.SetCreationTime(Temp.File(folder, "old", 10), new DateTime(2020, 1, 1));
+        Temp.File(folder, "kept/deeper/new", 10);
+        moments.DeleteDirectory(folder, 10, 3600, 0, 0, 43, 44);
         Frames.Until(() => lua.To(44).Count == 1);
-        Assert.Empty(Directory.GetFileSystemEntries(folder));
+        Assert.Equal(new[] { "kept" }, Directory.GetFileSystemEntries(folder).Select(Path.GetFileName));
+        Assert.True(File.Exists(folder + "kept/deeper/new"));
+
+        moments.SetOutOfDiskSpace(45);
+        com.ixrinia.FileManager.instance.AddFile(folder + "kept/deeper/new");
+        Assert.Empty(lua.To(45));
     }
 
     [Fact]

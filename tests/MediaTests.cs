@@ -35,11 +35,9 @@ public class MediaTests
 
         moments.SetCosFakeImageRemotePath("https://img.example/");
         moments.FileUpload(second, 600, 63, 64);
-        Frames.Until(() => lua.To(63).Count == 1);
-        Assert.Equal(new object[] { "0", second, "https://img.example/ugc/second.bin" }, lua.To(63)[0]);
-
         moments.FileUpload(folder + "missing.bin", 600, 65, 66);
-        Frames.Until(() => lua.To(65).Count == 1);
+        Frames.Until(() => lua.To(63).Count + lua.To(65).Count == 2);
+        Assert.Equal(new object[] { "0", second, "https://img.example/ugc/second.bin" }, lua.To(63)[0]);
         Assert.NotEqual("0", lua.To(65)[0][0]);
         Assert.False(File.Exists(Server.Folder + "ugc/missing.bin"));
     }
@@ -50,11 +48,14 @@ public class MediaTests
         Directory.CreateDirectory(Server.Folder + "ugc");
         Temp.File(Server.Folder, "ugc/gone.bin", 5);
         Temp.File(Server.Folder, "ugc/kept.bin", 5);
+        Temp.File(Server.Folder, "ugc/also.bin", 5);
         moments.SetUGCDir("ugc");
         moments.DeleteUgcFile("gone.bin", 600, 71);
-        Frames.Until(() => lua.To(71).Count == 1);
-        Assert.Equal(new object[] { "0", "OK", "ugc/gone.bin" }, lua.To(71)[0]);
+        moments.DeleteUgcFile("also.bin", 600, 71);
+        Frames.Until(() => lua.To(71).Count == 2);
+        Assert.Contains(new object[] { "0", "OK", "ugc/gone.bin" }, lua.To(71));
         Assert.False(File.Exists(Server.Folder + "ugc/gone.bin"));
+        Assert.False(File.Exists(Server.Folder + "ugc/also.bin"));
 
         moments.SetUGCDir("");
         moments.InitCos("1250000000", "bucket", Server.SecretId, "wrongKey", "ap-guangzhou", false);
@@ -126,7 +127,7 @@ public class MediaTests
         Program.RunFrames(0.3);
         moments.StopSpeaking();
         Frames.Until(() => lua.To(91).Any(v => Equals(v[0], "DoTaskOver")));
-        Assert.Equal(new[] { "DoTaskStart", "OnPermissionDetected:True", "DoRecordEnd", "OnPermissionDetected:True", "OnReceiveSpeechText:hello moments" },
+        Assert.Equal(new[] { "DoTaskStart", "OnPermissionDetected:True", "DoRecordEnd", "OnReceiveValidVoice:True", "OnReceiveSpeechText:hello moments" },
             lua.To(91).Take(5).Select(v => v[0] is "DoTaskStart" or "DoRecordEnd" ? v[0] : v[0] + ":" + v[1]));
         string record = (string)lua.To(91)[5][1];
         Assert.Equal("RIFF", new string(File.ReadAllBytes(record).Take(4).Select(b => (char)b).ToArray()));

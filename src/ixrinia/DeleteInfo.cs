@@ -61,9 +61,13 @@ namespace com.ixrinia
                 if (LimitDeleteSize > 0)
                 {
                     // Oldest first, so a size-driven cleanup removes the oldest files before newer
-                    // ones. The comparer never returns 0.
+                    // ones. Equal times compare as 0, as Sort needs.
                     this.fileSystemInfos.Sort((a, b) =>
                     {
+                        if (a.CreationTime.Ticks == b.CreationTime.Ticks)
+                        {
+                            return 0;
+                        }
                         if (a.CreationTime.Ticks > b.CreationTime.Ticks)
                         {
                             return 1;
@@ -130,9 +134,9 @@ namespace com.ixrinia
             }
             foreach (var t in this.directoryInfos)
             {
-                // Only folders with no direct files are removed; Delete(true) also removes any
-                // empty subfolders they contain.
-                if (t.GetFiles().Length == 0)
+                // Only folders with no files at any depth are removed, so files kept in a subfolder
+                // keep their parents; Delete(true) also removes the empty subfolders they contain.
+                if (t.GetFiles("*", SearchOption.AllDirectories).Length == 0)
                 {
                     t.Delete(true);
                 }

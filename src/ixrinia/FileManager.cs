@@ -76,7 +76,11 @@ namespace com.ixrinia
             deleteInfo.LimitDeleteSize = limitDeleteSize;
             deleteInfo.LimitDeleteSizeTo = limitDeleteSizeTo;
             
-            limitfileCount = limitDeleteSize;
+            // A cleanup with no size limit (0) keeps the limit that was set before.
+            if (limitDeleteSize > 0)
+            {
+                limitfileCount = limitDeleteSize;
+            }
             // Clear just reset MaxFileSize to 0, so the tracked size restarts from zero here.
             curfileSize = deleteInfo.MaxFileSize;
         }

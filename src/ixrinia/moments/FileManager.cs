@@ -21,11 +21,10 @@ namespace com.ixrinia.moments
         {
             DirectoryInfo di = new DirectoryInfo(folderFullName);
             FileSystemInfo[] fileinfoArr = di.GetFileSystemInfos();
-            // One failing entry stops the loop, so the remaining entries are not deleted; the
-            // error is only logged.
-            try
+            // A failing entry is logged and skipped, and the loop goes on with the remaining ones.
+            for (int i = 0; i < fileinfoArr.Length; i++)
             {
-                for (int i = 0; i < fileinfoArr.Length; i++)
+                try
                 {
                     var fi = fileinfoArr[i];
                     if (!whilteDelete(fi.Name))
@@ -39,10 +38,10 @@ namespace com.ixrinia.moments
                             fi.Delete();
                         }
                     }
+                }catch(Exception e)
+                {
+                    Debug.LogError(e);
                 }
-            }catch(Exception e)
-            {
-                Debug.LogError(e);
             }
         }
 

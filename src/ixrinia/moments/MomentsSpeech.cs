@@ -295,16 +295,12 @@ namespace com.ixrinia.moments
             }
         }
 
-        /// <summary>
-        /// Sends the same event name as HasPermission, so the script side cannot tell these two
-        /// events apart.
-        /// </summary>
         private void ReceiveValidVoice(bool isValid)
         {
             m_IsError = !isValid;
             if (ProxyLua.BeginPush(m_SpeechRelatedCallBackFuncID))
             {
-                ProxyLua.Push("OnPermissionDetected");
+                ProxyLua.Push("OnReceiveValidVoice");
                 ProxyLua.Push(isValid);
                 ProxyLua.EndPCall();
             }

@@ -87,18 +87,18 @@ namespace com.ixrinia.moments
                 // On failure the error text goes in the third slot, where the small file path goes
                 // on success.
                 TakePhotoFinsh(null, "", www.error);
+                www.Dispose();
                 yield break;
             }
             try
             {
                 TakePhotoFinsh(smalltexture, newbigfilename, newsmallfilename);
-                // Dispose runs only after the callback returns normally; if it throws, www is not
-                // disposed.
                 www.Dispose();
             }
             catch (Exception e)
             {
                 Debug.LogError(e.ToString());
+                www.Dispose();
             }
         }
 

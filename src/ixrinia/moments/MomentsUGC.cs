@@ -6,6 +6,7 @@ namespace com.ixrinia.moments
     class MomentsUGC
     {
         private int _deleteUgcFileCallBackId = -1;
+        private int _deleteUgcFilePending = 0;
         public void InitCos(string appId, string bucketName ,string secretId, string secretKey, string region, bool isDebug)
         {
             try
@@ -42,6 +43,7 @@ namespace com.ixrinia.moments
         public void DeleteFile(string url, string dir, int timeSec, int finshId)
         {
             SetDeleteUGCFileCallBack(finshId);
+            _deleteUgcFilePending++;
             //为空的时候，指的是绝对路径
             if (!string.IsNullOrEmpty(dir))
             {
@@ -75,7 +77,11 @@ namespace com.ixrinia.moments
                     ProxyLua.EndPCall();
                 }
                 //清理回调
-                ProxyLua.DestoryId(ref _deleteUgcFileCallBackId);
+                // Only once every delete still waiting on this id has answered.
+                if (--_deleteUgcFilePending == 0)
+                {
+                    ProxyLua.DestoryId(ref _deleteUgcFileCallBackId);
+                }
             };
         }
     }

@@ -79,9 +79,9 @@ namespace com.ixrinia.moments.net
 				}
 
 				try {
-					FileStream fs = System.IO.File.Create (savepathfile);
-					fs.Write (www.bytes, 0, www.bytes.Length);
-					fs.Dispose ();
+					using (FileStream fs = System.IO.File.Create (savepathfile)) {
+						fs.Write (www.bytes, 0, www.bytes.Length);
+					}
 
 				} catch (Exception) {
 

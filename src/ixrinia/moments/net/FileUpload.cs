@@ -25,8 +25,8 @@ namespace com.ixrinia.moments.net
 		#region implemented abstract members of INetRequest
 
 		/// <summary>
-		/// Only one upload runs at a time. While another is current, this request sits in IsDone
-		/// and the upload does not start.
+		/// Only one upload runs at a time. While another is current, this request waits in IsDone
+		/// and starts there once that one is done.
 		/// </summary>
 		public override void Execute ()
 		{
@@ -58,6 +58,10 @@ namespace com.ixrinia.moments.net
 
 		public override bool IsDone ()
 		{ 
+			if (current != this) {
+				Execute ();
+				return false;
+			}
 			// Progress is polled at most every 0.1 s. The timer is static and shared by all
 			// uploads, and only increases are sent to Lua.
 			if(Time.time - lastTime > 0.1){

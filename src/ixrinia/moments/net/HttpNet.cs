@@ -217,12 +217,15 @@ namespace com.ixrinia.moments.net
 
 		public override  bool IsDone ()
 		{
-			return cureentItem.IsDone ();
+			// An item that Pop cancelled while it was running is done at once.
+			return cureentItem.status == NetStatus.Dispose || cureentItem.IsDone ();
 		}
 
 		public override  void OnFinsh ()
 		{
-			cureentItem.OnFinsh ();
+			if (cureentItem.status != NetStatus.Dispose) {
+				cureentItem.OnFinsh ();
+			}
 			requestList.Remove (cureentItem);
 			cureentItem.Dispose ();
 			cureentItem = default(T);
