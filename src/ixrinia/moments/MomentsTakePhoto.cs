@@ -93,11 +93,13 @@ namespace com.ixrinia.moments
             try
             {
                 TakePhotoFinsh(smalltexture, newbigfilename, newsmallfilename);
-                www.Dispose();
             }
             catch (Exception e)
             {
                 Debug.LogError(e.ToString());
+            }
+            finally
+            {
                 www.Dispose();
             }
         }
