@@ -72,7 +72,7 @@ namespace com.ixrinia
             deleteInfo.proNum = proNum;
             // Cutoff = now minus timeSecond seconds; for example, 3600 makes files created more
             // than an hour ago old enough to delete.
-            deleteInfo.timeTickes = System.DateTime.Now.Ticks - (long)timeSecond * System.TimeSpan.TicksPerSecond;
+            deleteInfo.timeTickes = System.DateTime.Now.Ticks - timeSecond * System.TimeSpan.TicksPerSecond;
             deleteInfo.LimitDeleteSize = limitDeleteSize;
             deleteInfo.LimitDeleteSizeTo = limitDeleteSizeTo;
             

@@ -14,7 +14,7 @@ namespace com.common.utils
             CheckAdding(type, action);
             // Delegate.Combine keeps duplicates, so adding the same handler twice makes it run
             // twice per dispatch.
-            m_DelegateDic[type] = (Action)Delegate.Combine(m_DelegateDic[type], action);
+            m_DelegateDic[type] = Delegate.Combine(m_DelegateDic[type], action);
         }
 
         public void Add<T>(TKeyType type, Action<T> action)
@@ -22,7 +22,7 @@ namespace com.common.utils
             CheckAdding(type, action);
             // Combining handlers of different delegate types under one key throws
             // ArgumentException, so a key must keep a single signature.
-            m_DelegateDic[type] = (Action<T>)Delegate.Combine((Action<T>)m_DelegateDic[type], (Action<T>)action);
+            m_DelegateDic[type] = Delegate.Combine((Action<T>)m_DelegateDic[type], action);
         }
 
         private void CheckAdding(TKeyType type, Delegate action)
@@ -40,7 +40,7 @@ namespace com.common.utils
                 // Delegate.Remove drops only the last matching copy, so a handler added twice
                 // needs two removals.
                 m_DelegateDic[type] =
-                    (Action)Delegate.Remove(m_DelegateDic[type], action);
+                    Delegate.Remove(m_DelegateDic[type], action);
                 // Dropping the key once its delegate is null keeps Dispatch from calling
                 // GetInvocationList on null.
                 CheckRemovedKey(type);
@@ -52,7 +52,7 @@ namespace com.common.utils
             if (CheckRemoving(type, action))
             {
                 m_DelegateDic[type] =
-                    (Action<T>)Delegate.Remove((Action<T>)m_DelegateDic[type], (Action<T>)action);
+                    Delegate.Remove((Action<T>)m_DelegateDic[type], action);
                 CheckRemovedKey(type);
             }
         }
@@ -61,7 +61,7 @@ namespace com.common.utils
         {
             if (CheckRemoving(type, action))
             {
-                m_DelegateDic[type] = (Action)Delegate.Remove((Action)m_DelegateDic[type], action);
+                m_DelegateDic[type] = Delegate.Remove((Action)m_DelegateDic[type], action);
                 CheckRemovedKey(type);
             }
         }

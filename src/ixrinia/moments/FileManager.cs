@@ -98,7 +98,7 @@ namespace com.ixrinia.moments
 
         public void DeleteThanSecond(string filePath, int timeSecond)
         {
-            DeleteFileThanTick(filePath,System.DateTime.Now.Ticks - (long)timeSecond* System.TimeSpan.TicksPerSecond);
+            DeleteFileThanTick(filePath,System.DateTime.Now.Ticks - timeSecond* System.TimeSpan.TicksPerSecond);
         }
 
         /// <summary>

@@ -42,8 +42,8 @@ namespace com.ixrinia.moments.net
 
 		void CallProgress(){
 			if (ProxyLua.BeginPush (luaidProgress)) {
-				ProxyLua.Push ((double)deleteInfo.MaxFileSizeDelete);
-				ProxyLua.Push ((double)deleteInfo.MaxFileSize);
+				ProxyLua.Push (deleteInfo.MaxFileSizeDelete);
+				ProxyLua.Push (deleteInfo.MaxFileSize);
 				ProxyLua.Push (deleteInfo.MaxFileNumDelete);
 				ProxyLua.Push (deleteInfo.MaxFileNum);
 				// The last argument is always false here.

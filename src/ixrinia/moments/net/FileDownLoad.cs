@@ -44,7 +44,7 @@ namespace com.ixrinia.moments.net
 		void UpdateProgress (float progress)
 		{
 			if (ProxyLua.BeginPush (luaidProgress)) {
-				ProxyLua.Push ((double)progress);
+				ProxyLua.Push (progress);
 				ProxyLua.EndPCall ();
 			}
 		}

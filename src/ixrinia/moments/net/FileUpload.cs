@@ -71,7 +71,7 @@ namespace com.ixrinia.moments.net
 				if (lastProgress < p) {
 					if (ProxyLua.BeginPush (luaidProgress)) {
 						lastProgress = p;		
-						ProxyLua.Push ((double)lastProgress);
+						ProxyLua.Push (lastProgress);
 						ProxyLua.EndPCall ();
 					}
 				}

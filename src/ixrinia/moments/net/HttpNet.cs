@@ -21,7 +21,7 @@ namespace com.ixrinia.moments.net
 		/// Status moves in enum order: Execute, IsDone, OnFinsh, Dispose.
 		/// </summary>
 		public virtual void NextStatus (){
-			status = (NetStatus)(int)(status + 1);
+			status = status + 1;
 		}
 
 		public virtual void DoDispose (){
@@ -232,7 +232,7 @@ namespace com.ixrinia.moments.net
 			if (requestList.Count != 0) {
 				// Sets the status to one before Execute so that NextStatus in Tick brings it back
 				// to Execute for the next item.
-				status = (NetStatus)(NetStatus.Execute - 1);
+				status = NetStatus.Execute - 1;
 			}
 		}
 
