@@ -152,9 +152,7 @@ namespace com.ixrinia.moments
 		#region  流服务器
 
 		public	void	QueneWWWLoad (string url, int finshId){
-			string wwwUrl = url;
-			wwwUrl = "file:///" + wwwUrl;
-			netHttp.QueneWWWLoad (wwwUrl, finshId);
+			netHttp.QueneWWWLoad ("file:///" + url, finshId);
 		}
 
 		public	void	QueneWWWLoadCancel (int finshId){

@@ -197,10 +197,7 @@ namespace com.ixrinia.moments
         /// </summary>
         private void ReceiveSpeechText(string text)
         {
-            var sb = new System.Text.StringBuilder("");
-            sb.Append(m_Text);
-            sb.Append(text);
-            m_Text = sb.ToString();
+            m_Text += text;
             Debug.Log("ReceiveSpeechText:" + m_Text);
             // Every relay in this region sends the event name first and then one value, to the
             // single function id stored by SetSpeechRelatedCallBackFuncID.
