@@ -110,7 +110,7 @@ namespace com.ixrinia
         {
             if (this.MaxFileSize < this.LimitDeleteSize)
                 return true;
-            int tempNum = proNum;
+            int leftDeleteNum = proNum;
             while (this.fileIndex < this.fileSystemInfos.Count)
             {
                 var info = this.fileSystemInfos[this.fileIndex];
@@ -126,7 +126,7 @@ namespace com.ixrinia
                     info.Delete();
                     // With proNum 10, each call deletes at most 10 files; a proNum of 0 or less
                     // never reaches zero, so the whole list is processed in one call.
-                    if (--tempNum == 0)
+                    if (--leftDeleteNum == 0)
                     {
                         return false;
                     }

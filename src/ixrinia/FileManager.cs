@@ -10,7 +10,7 @@ namespace com.ixrinia
         /// <summary>
         /// 52428800 bytes = 1024 * 1024 * 50, i.e. 50 MB.
         /// </summary>
-        public long limitfileCount = 52428800L; //cos默认限制文件大小(1024*1024*50=50M)
+        public long limitfileSize = 52428800L; //cos默认限制文件大小(1024*1024*50=50M)
         public long curfileSize = 0;
         public bool needDeleteFiles
         {
@@ -18,7 +18,7 @@ namespace com.ixrinia
             {
                 // The threshold is inclusive, so a total exactly equal to the limit already counts
                 // as full.
-                return curfileSize >= limitfileCount;
+                return curfileSize >= limitfileSize;
             }
         }
 
@@ -79,7 +79,7 @@ namespace com.ixrinia
             // A cleanup with no size limit (0) keeps the limit that was set before.
             if (limitDeleteSize > 0)
             {
-                limitfileCount = limitDeleteSize;
+                limitfileSize = limitDeleteSize;
             }
             // Clear just reset MaxFileSize to 0, so the tracked size restarts from zero here.
             curfileSize = deleteInfo.MaxFileSize;

@@ -18,12 +18,12 @@ namespace com.ixrinia
         /// An id of -1 means no callback is registered; a true result means a call is open and must
         /// be closed with EndPCall.
         /// </summary>
-        public static bool BeginPush(int i)
+        public static bool BeginPush(int luaId)
         {
-            if (luaFunc == null || i == -1)
+            if (luaFunc == null || luaId == -1)
                 return false;  
             luaFunc.BeginCall();
-            Push(i);
+            Push(luaId);
             return true;
         }
 
@@ -31,39 +31,39 @@ namespace com.ixrinia
         /// The Push overloads assume a call was opened by BeginPush; with no function set, luaFunc
         /// is null.
         /// </summary>
-        public static void Push(int i)
+        public static void Push(int value)
         {
-            luaFunc.Push(i);
+            luaFunc.Push(value);
         }
 
-        public static void Push(string i)
+        public static void Push(string value)
         {
-            luaFunc.Push(i);
+            luaFunc.Push(value);
         }
 
-        public static void Push(double i)
+        public static void Push(double value)
         {
-            luaFunc.Push(i);
+            luaFunc.Push(value);
         }
 
-        public static void Push(Boolean i)
+        public static void Push(Boolean value)
         {
-            luaFunc.Push(i);
+            luaFunc.Push(value);
         }
 
-        public static void Push(Texture2D i)
+        public static void Push(Texture2D value)
         {
-            luaFunc.Push(i);
+            luaFunc.Push(value);
         }
 
-        public static void Push(WWW i)
+        public static void Push(WWW value)
         {
-            luaFunc.Push(i);
+            luaFunc.Push(value);
         }
 
-        public static void Push(object i)
+        public static void Push(object value)
         {
-            luaFunc.Push(i);
+            luaFunc.Push(value);
         }
 
         public static void EndPCall()

@@ -39,13 +39,9 @@ namespace com.common.utils
             mEventController.Dispatch(eventType);
         }
 
-        /// <summary>
-        /// The parameter is the event argument passed to every Action&lt;T&gt; handler, not a
-        /// handler itself.
-        /// </summary>
-        public static void Dispatch<T>(EventType eventType, T action)
+        public static void Dispatch<T>(EventType eventType, T arg)
         {
-            mEventController.Dispatch(eventType, action);
+            mEventController.Dispatch(eventType, arg);
         }
 
     }
